@@ -23,6 +23,11 @@ public sealed record PdfProcessingResult(
 
 public sealed class PdfProcessingService
 {
+    static PdfProcessingService()
+    {
+        GlobalFontSettings.FallbackFontResolver = new PdfSharp.Snippets.Font.FailsafeFontResolver();
+    }
+
     public int GetPageCount(string path)
     {
         using PdfDocument source = OpenForImport(ValidateInputPath(path));
@@ -196,9 +201,9 @@ public sealed class PdfProcessingService
         document.SecuritySettings.PermitExtractContent = options.AllowModifications;
 
         if (options.EncryptionStrength == PdfEncryptionStrength.Aes256)
-            document.SecurityHandler.SetEncryptionToV5(removeMetadataAfterEncryption: true);
+            document.SecurityHandler.SetEncryptionToV5(encryptMetadata: true);
         else
-            document.SecurityHandler.SetEncryptionToV4UsingAES(removeMetadataAfterEncryption: true);
+            document.SecurityHandler.SetEncryptionToV4UsingAES(encryptMetadata: true);
 
         return owner;
     }

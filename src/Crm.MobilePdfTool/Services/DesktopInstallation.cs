@@ -24,14 +24,20 @@ public sealed class DesktopInstallation {
         }
     }
 
-    public static async Task<string> PrepareAsync(CancellationToken cancellation = default, HttpClient? client = null, string? cacheRoot = null) {
-        using var ownedClient = client == null ? new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(3) } : null;
-        client ??= ownedClient!;
+    internal static HttpClient CreateClient() => new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(3) };
+
+    internal static async Task<string> ReadManifestAsync(HttpClient client, CancellationToken cancellation) {
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(Origin, "software-updates/mobile-pdf-tool/manifest.json?cb=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
         request.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true, NoStore = true };
         using var response = await client.SendAsync(request, cancellation);
         response.EnsureSuccessStatusCode();
-        var text = await response.Content.ReadAsStringAsync(cancellation);
+        return await response.Content.ReadAsStringAsync(cancellation);
+    }
+
+    public static async Task<string> PrepareAsync(CancellationToken cancellation = default, HttpClient? client = null, string? cacheRoot = null, Action<int>? progress = null) {
+        using var ownedClient = client == null ? CreateClient() : null;
+        client ??= ownedClient!;
+        var text = await ReadManifestAsync(client, cancellation);
         using var manifest = JsonDocument.Parse(text);
         var root = manifest.RootElement;
         var size = root.GetProperty("sizeBytes").GetInt64();
@@ -50,6 +56,7 @@ public sealed class DesktopInstallation {
                 while ((read = await input.ReadAsync(buffer, cancellation)) > 0) {
                     total += read; if (total > size) throw new InvalidDataException(UiLanguage.Text("Installer verification failed."));
                     await output.WriteAsync(buffer.AsMemory(0, read), cancellation);
+                    progress?.Invoke((int)(total * 100 / size));
                 }
             }
             await using (var file = File.OpenRead(path)) {
