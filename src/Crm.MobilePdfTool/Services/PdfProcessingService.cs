@@ -4,7 +4,6 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.Annotations;
 using PdfSharp.Pdf.IO;
-using PdfSharp.Pdf.Security;
 using PdfSharp.Pdf.Signatures;
 using System.Security.Cryptography.X509Certificates;
 

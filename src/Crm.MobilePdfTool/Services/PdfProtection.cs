@@ -1,5 +1,3 @@
-using PdfSharp.Pdf.Security;
-
 namespace Crm.MobilePdfTool.Services;
 
 public sealed record PdfProtectionOptions(bool Enabled, string OpenPassword, string OwnerPassword, bool AllowPrinting, bool AllowModifications, PdfEncryptionStrength EncryptionStrength);

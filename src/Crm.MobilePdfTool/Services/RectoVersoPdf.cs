@@ -1,7 +1,3 @@
-using System.IO;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf.IO;
-
 namespace Crm.MobilePdfTool.Services;
 
 public sealed record PdfSourceOptions(string Path, bool ReversePages, bool Rotate180);
