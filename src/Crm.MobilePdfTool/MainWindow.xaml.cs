@@ -30,8 +30,7 @@ public partial class MainWindow : Window
         var panel = new StackPanel { Margin = new Thickness(24) };
         var status = new TextBlock { Text = UiLanguage.Text("PDF Studio · USD 9 / year · Five computers\nActivate through your VELRILOR customer account. Internet is required before processing. Documents and PDF passwords remain local."), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,0,0,18) };
         panel.Children.Add(status);
-        var owner = this;
-        var window = new Window { Owner = owner, Title = UiLanguage.Text("Settings — PDF Studio"), Icon = owner.Icon, Width = 500, Height = 610, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = System.Windows.Media.Brushes.White, Content = panel };
+        var window = new Window { Owner = this, Title = UiLanguage.Text("Settings — PDF Studio"), Icon = Icon, Width = 500, Height = 610, ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.White, Content = panel };
         var languageLabel = new TextBlock { Text = UiLanguage.Text("Language"), Margin = new Thickness(0,0,0,6) };
         var languageChoice = new ComboBox { ItemsSource = new[] { "English", "Français", "Español", "Português" }, SelectedIndex = Array.IndexOf(UiLanguage.Codes, UiLanguage.Current), Margin = new Thickness(0,0,0,18), Padding = new Thickness(8) };
         panel.Children.Insert(0,languageLabel);
@@ -46,7 +45,7 @@ public partial class MainWindow : Window
         var actions = new List<Button>();
         void Add(string text, Func<Task> action)
         {
-            var button = new Button { Content = UiLanguage.Text(text), Tag = text, HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch, Padding = new Thickness(14,8,14,8), Margin = new Thickness(0,0,0,10) };
+            var button = new Button { Content = UiLanguage.Text(text), Tag = text, HorizontalAlignment = HorizontalAlignment.Stretch, Padding = new Thickness(14,8,14,8), Margin = new Thickness(0,0,0,10) };
             button.Click += async (_, _) =>
             {
                 foreach (var item in actions) item.IsEnabled = false;
@@ -560,13 +559,12 @@ public partial class MainWindow : Window
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             Margin = new Thickness(18),
             Padding = new Thickness(14),
-            Background = System.Windows.Media.Brushes.White
+            Background = Brushes.White
         };
-        var owner = this;
         var window = new Window
         {
-            Owner = owner,
-            Icon = owner.Icon,
+            Owner = this,
+            Icon = Icon,
             Title = UiLanguage.Text("Licences et composants tiers"),
             Width = 720,
             Height = 600,

@@ -449,7 +449,7 @@ internal sealed class PdfSignatureAppearance : IAnnotationAppearanceHandler
         graphics.DrawRectangle(accentPen, 0.6, 0.6, rectangle.Width - 1.2, rectangle.Height - 1.2);
         graphics.DrawEllipse(accentBrush, 10, 11, 28, 28);
 
-        var checkPen = new XPen(XColors.White, 2.4) { LineCap = PdfSharp.Drawing.XLineCap.Round };
+        var checkPen = new XPen(XColors.White, 2.4) { LineCap = XLineCap.Round };
         graphics.DrawLine(checkPen, 17, 25, 23, 31);
         graphics.DrawLine(checkPen, 23, 31, 33, 19);
 
